@@ -60,7 +60,7 @@ public sealed class MelvivexPlugin : global::Rhino.PlugIns.PlugIn
       ? 0
       : AppPanel.ReturnAllToLandingForDocumentOpen();
     global::Rhino.RhinoApp.WriteLine(
-      $"Melvivex[diag]: begin open '{e.FileName}' (merge={e.Merge}, reference={e.Reference}); returned {returnedSessions} app session(s) to Apps; active doc #{global::Rhino.RhinoDoc.ActiveDoc?.RuntimeSerialNumber}; open documents: {DescribeOpenDocuments()}."
+      $"Melvivex[diag]: begin open '{e.FileName}' (merge={e.Merge}, reference={e.Reference}); returned {returnedSessions} app session(s) to Apps; active doc #{(global::Rhino.RhinoDoc.ActiveDoc?.RuntimeSerialNumber)}; open documents: {DescribeOpenDocuments()}."
     );
   }
 

@@ -93,9 +93,10 @@ public sealed class EntitlementSession : IDisposable
     }
     public async Task RefreshAsync(CancellationToken cancellation = default)
     {
-        // Runs before taking _gate, so client-side refresh work does not hold up installs waiting
-        // on the gate.
-        await _client.RefreshIfDueAsync(cancellation).ConfigureAwait(false);
+        // Runs before taking _gate, so waiting for the sign-in page does not hold up installs
+        // waiting on the gate.
+        BrowserCredential? credential = RequestCredential == null ? null
+            : await RequestCredential(cancellation).ConfigureAwait(false);
         await _gate.WaitAsync(cancellation).ConfigureAwait(false);
         try
         {
@@ -107,13 +108,13 @@ public sealed class EntitlementSession : IDisposable
                 if (_disposed) return;
                 generation = _generation;
             }
-            if (_client.CurrentRefreshToken == null)
+            if (credential?.Token is not { } token)
             {
                 Set(new(EntitlementState.SignedOut, null, null, "Sign in to see your organisation’s apps."), generation);
                 return;
             }
             Exception? lastError = null;
-            // Up to three attempts with 1 s then 2 s delays between them; only non-auth,
+            // Up to three attempts with 1 s then 2 s delays between them; only non-access,
             // non-cancellation failures retry.
             for (int attempt = 0; attempt < 3; attempt++)
             {
@@ -124,50 +125,17 @@ public sealed class EntitlementSession : IDisposable
                 }
                 try
                 {
-                    var snapshot = await _client.DiscoverAsync(cancellation)
+                    var snapshot = await _client.GetAsync(token, cancellation)
                         .ConfigureAwait(false);
-                    Set(new(EntitlementState.Available, snapshot, _now(),
-                        $"Organisation apps updated {_now():MMM d, HH:mm}.",
-                        snapshot.Posture.EntitlementBypass), generation);
+                    Set(new(EntitlementState.Current, snapshot, _now(),
+                        $"Organisation apps updated {_now():MMM d, HH:mm}."), generation);
                     return;
                 }
-                catch (AuthException auth)
+                catch (EntitlementAccessException access)
                 {
-                    // Auth failure path: silent recovery first, then an interactive credential
-                    // prompt, else signed out. Auth errors never enter the retry loop.
-                    bool recovered = false;
-                    try {
-                        await _client.RecoverAuthorizationAsync(cancellation).ConfigureAwait(false);
-                        recovered = true;
-                    } catch (Exception e) when (!(e is AuthException)) {}
-                    if (recovered) {
-                        try {
-                            var snapshot = await _client.DiscoverAsync(cancellation).ConfigureAwait(false);
-                            Set(new(EntitlementState.Available, snapshot, _now(),
-                                $"Organisation apps updated {_now():MMM d, HH:mm}.",
-                                snapshot.Posture.EntitlementBypass), generation);
-                            return;
-                        } catch (AuthException) { }
-                    }
-                    if (RequestCredential != null) {
-                        try {
-                            var credential = await RequestCredential(cancellation).ConfigureAwait(false);
-                            await _client.StartAuthenticatedAsync(credential.BrowserSession,
-                                new(credential.Username, credential.Password), cancellation)
-                                .ConfigureAwait(false);
-                            var snapshot = await _client.DiscoverAsync(cancellation).ConfigureAwait(false);
-                            Set(new(EntitlementState.Available, snapshot, _now(),
-                                $"Organisation apps updated {_now():MMM d, HH:mm}.",
-                                snapshot.Posture.EntitlementBypass), generation);
-                            return;
-                        } catch (Exception credentialError) {
-                            lastError = credentialError;
-                            Set(new(EntitlementState.SignedOut, null, null, auth.Message), generation);
-                            return;
-                        }
-                    }
-                    lastError = auth;
-                    Set(new(EntitlementState.SignedOut, null, null, auth.Message), generation);
+                    // Access failures set their own state with no snapshot and never enter the
+                    // retry loop.
+                    Set(new(access.State, null, null, access.Message), generation);
                     return;
                 }
                 catch (OperationCanceledException e) when (cancellation.IsCancellationRequested)
@@ -240,12 +208,12 @@ public sealed class EntitlementSession : IDisposable
     private void Degrade(long generation)
     {
         var current = Status;
-        // Offline only while a snapshot exists and the last success is within 36 h; otherwise
+        // Degraded only while a snapshot exists and the last success is within 36 h; otherwise
         // Stale. The previous snapshot and timestamp are kept either way.
         bool hasGrace = current.Snapshot != null && current.LastSuccess is { } last &&
             _now() - last < OfflineGrace;
         Set(current with {
-            State = hasGrace ? EntitlementState.Offline : EntitlementState.Stale,
+            State = hasGrace ? EntitlementState.Degraded : EntitlementState.Stale,
             Message = hasGrace
                 ? "Offline: the session token cannot refresh. Installed apps remain available."
                 : "Reconnect to refresh organisation access before installing.",

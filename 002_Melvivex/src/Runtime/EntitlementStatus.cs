@@ -2,8 +2,8 @@ namespace Melvivex.Runtime;
 public sealed record EntitlementStatus(EntitlementState State,EntitlementSnapshot? Snapshot,DateTimeOffset? LastSuccess,string Message)
 {
     /// <summary>
-    /// Only Entitled and Online allow installing. Every other state blocks it, even when a Snapshot
+    /// Only Current and Degraded allow installing. Every other state blocks it, even when a Snapshot
     /// is present.
     /// </summary>
-    public bool CanInstall=>State is EntitlementState.Entitled or EntitlementState.Online;
+    public bool CanInstall=>State is EntitlementState.Current or EntitlementState.Degraded;
 }

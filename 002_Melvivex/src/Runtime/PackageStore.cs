@@ -448,7 +448,7 @@ public sealed class PackageStore
                 cancellation.ThrowIfCancellationRequested();
                 // SafePath runs before any write, so a name escaping the content folder is
                 // rejected while the folder is still empty.
-                var destination = PackageManifest.SafePath(content, entry.FullName);
+                var entryPath = PackageManifest.SafePath(content, entry.FullName);
                 // The high 16 bits of ExternalAttributes hold the Unix mode, and 0xA000 in the
                 // file-type bits marks a symbolic link.
                 if (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000)
@@ -461,7 +461,7 @@ public sealed class PackageStore
                     throw new InvalidDataException("Package contains a duplicate or reserved file.");
                 if (entry.FullName.EndsWith('/'))
                 {
-                    Directory.CreateDirectory(destination);
+                    Directory.CreateDirectory(entryPath);
                     continue;
                 }
                 // A checked add turns a wrapped sum of huge declared lengths into an
@@ -470,11 +470,11 @@ public sealed class PackageStore
                 checked { expanded += entry.Length; }
                 if (expanded > MaxExpandedBytes)
                     throw new InvalidDataException("Expanded package exceeds the size limit.");
-                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(entryPath)!);
                 using var source = entry.Open();
                 // CreateNew fails if the file already exists, guarding against writing twice to
                 // one path.
-                using var target = new FileStream(destination, FileMode.CreateNew);
+                using var target = new FileStream(entryPath, FileMode.CreateNew);
                 // The copy is capped at the declared length, so an entry that inflates beyond what
                 // it declared throws instead of outrunning the running total.
                 CopyBounded(source, target, entry.Length, cancellation);
