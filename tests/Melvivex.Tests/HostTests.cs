@@ -108,6 +108,7 @@ public class HostTests
         host.Send($"save {file}");
         host.WaitFor("Saved #1");
         host.Send($"open {file}");
+        host.WaitFor("returned 1 app session");
         host.WaitFor("restored doc #2: sample.app 1.0.0, schema 1");
         landing = OpenPanel(host);
         (web, session) = OpenApp(host, landing);
