@@ -79,10 +79,6 @@ namespace Rhino.Runtime
                         if (!Answers.TryDequeue(out string? answer)) return DialogResult.Cancel;
                         _values[this is SelectFolderDialog.IHandler ? "Directory" : "FileName"] = answer;
                         return DialogResult.Ok;
-                    case "Dispose":
-                        WebViews.TryRemove(_number, out _);
-                        _navigation++;
-                        return null;
                 }
                 return method.ReturnType.IsValueType && method.ReturnType != typeof(void)
                     ? Activator.CreateInstance(method.ReturnType) : null;
