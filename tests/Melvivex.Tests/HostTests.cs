@@ -21,10 +21,22 @@ public class HostTests
     /// <summary>Opens the sample app from the landing view; gives its web view and session id.</summary>
     private static (int Web, string Session) OpenApp(HostProcess host, int landing, string version = "1.0.0")
     {
-        host.Send($$$"""web {{{landing}}} {"type":"openApp","payload":{"id":"sample.app","version":"{{{version}}}"}}""");
+        host.Send(Shell(landing, "openApp", $$$"""{"id":"sample.app","version":"{{{version}}}"}"""));
         int web = host.WebView(@"http://127\.0\.0\.1:\d+/index\.html");
         host.Send($$$"""web {{{web}}} {"type":"uiReady","protocolVersion":1}""");
         return (web, host.WaitFor($@"^\[web {web}\] .*""type"":""ready"".*""sessionId"":""(\w+)""").Groups[1].Value);
+    }
+
+    /// <summary>A message that the landing or account page in web view web posts.</summary>
+    private static string Shell(int web, string type, string payload = "{}") =>
+        $$$"""web {{{web}}} {"type":"{{{type}}}","payload":{{{payload}}}}""";
+
+    /// <summary>Adds the folder as a source through the folder dialog; gives the source id.</summary>
+    private static string AddSource(HostProcess host, int landing, string folder)
+    {
+        host.Send($"choose {folder}");
+        host.Send(Shell(landing, "addSource"));
+        return host.WaitFor(@"""sources"":\[\{""id"":""(\w+)"",.*""enabled"":true\}\],""available"":\[\{").Groups[1].Value;
     }
 
     private static string Message(int web, string session, string type, string payload, int request = 1) =>
@@ -42,7 +54,7 @@ public class HostTests
         int landing = host.WebView(@"http://127\.0\.0\.1:\d+/index\.html");
 
         host.WaitFor(string.Format(Catalog, landing) + @"""state"":""SignedOut"".*""apps"":\[\{""id"":""sample.app"",""version"":""1.0.0""");
-        host.Send($$$"""web {{{landing}}} {"type":"installEntitledRelease","payload":{"id":"sample.app","version":"2.0.0"}}""");
+        host.Send(Shell(landing, "installEntitledRelease", """{"id":"sample.app","version":"2.0.0"}"""));
         host.WaitFor("Reconnect your organisation before installing.");
         host.Quit();
     }
@@ -54,22 +66,20 @@ public class HostTests
         TestPackages.Build(host.Inbox, TestPackages.Manifest("other.app"));
         string source = TestPackages.Source(TestPackages.Manifest());
         int landing = OpenPanel(host);
-        host.Send($"choose {source}");
-        host.Send($$$"""web {{{landing}}} {"type":"addSource"}""");
-        string sourceId = host.WaitFor(@"""available"":\[\{""sourceId"":""(\w+)""").Groups[1].Value;
-        host.Send($$$"""web {{{landing}}} {"type":"installRelease","payload":{"sourceId":"{{{sourceId}}}","id":"sample.app"}}""");
+        string sourceId = AddSource(host, landing, source);
+        host.Send(Shell(landing, "installRelease", $$$"""{"sourceId":"{{{sourceId}}}","id":"sample.app"}"""));
         host.WaitFor("Invalid release.");
-        host.Send($$$"""web {{{landing}}} {"type":"installRelease","payload":{"sourceId":"{{{sourceId}}}","id":"sample.app","version":"1.0.0"}}""");
+        host.Send(Shell(landing, "installRelease", $$$"""{"sourceId":"{{{sourceId}}}","id":"sample.app","version":"1.0.0"}"""));
         host.WaitFor("sample.app 1.0.0 is installed");
 
         (int web, string session) = OpenApp(host, landing);
         host.Send(Message(web, session, "echo", """{"text":"hello"}""", 5));
         host.WaitFor($@"^\[web {web}\] .*""type"":""echo"",""requestId"":5,""payload"":{{""text"":""hello""}}");
-        host.Send($$$"""web {{{landing}}} {"type":"openApp","payload":{"id":"other.app","version":"1.0.0"}}""");
+        host.Send(Shell(landing, "openApp", """{"id":"other.app","version":"1.0.0"}"""));
         host.WaitFor("Close the current app before opening another one.");
         host.Send(Message(web, session, "host.closeApp", "{}"));
         host.WaitFor($@"^\[sample\] session {session} closed");
-        host.Send($$$"""web {{{landing}}} {"type":"openApp","payload":{"id":"sample.app","version":"9.0.0"}}""");
+        host.Send(Shell(landing, "openApp", """{"id":"sample.app","version":"9.0.0"}"""));
         host.WaitFor("That app release is no longer installed.");
         host.Quit();
     }
@@ -79,15 +89,13 @@ public class HostTests
     {
         using HostProcess host = new();
         int landing = OpenPanel(host);
-        host.Send($"choose {TestPackages.Source(TestPackages.Manifest())}");
-        host.Send($$$"""web {{{landing}}} {"type":"addSource"}""");
-        string id = host.WaitFor(@"""sources"":\[\{""id"":""(\w+)"",.*""enabled"":true\}\],""available"":\[\{").Groups[1].Value;
+        string id = AddSource(host, landing, TestPackages.Source(TestPackages.Manifest()));
 
-        host.Send($$$"""web {{{landing}}} {"type":"renameSource","payload":{"sourceId":"{{{id}}}","name":"Team apps"}}""");
+        host.Send(Shell(landing, "renameSource", $$$"""{"sourceId":"{{{id}}}","name":"Team apps"}"""));
         host.WaitFor($@"""sources"":\[\{{""id"":""{id}"",""name"":""Team apps""");
-        host.Send($$$"""web {{{landing}}} {"type":"enableSource","payload":{"sourceId":"{{{id}}}","enabled":false}}""");
+        host.Send(Shell(landing, "enableSource", $$$"""{"sourceId":"{{{id}}}","enabled":false}"""));
         host.WaitFor(@"""enabled"":false\}\],""available"":\[\]");
-        host.Send($$$"""web {{{landing}}} {"type":"removeSource","payload":{"sourceId":"{{{id}}}"}}""");
+        host.Send(Shell(landing, "removeSource", $$$"""{"sourceId":"{{{id}}}"}"""));
         host.WaitFor(@"""busy"":false,""sources"":\[\]");
         host.Quit();
     }
@@ -127,7 +135,7 @@ public class HostTests
             data = host.Data;
             TestPackages.Build(host.Inbox, TestPackages.Manifest());
             int landing = OpenPanel(host);
-            host.Send($$$"""web {{{landing}}} {"type":"uninstallApp","payload":{"id":"sample.app","version":"1.0.0"}}""");
+            host.Send(Shell(landing, "uninstallApp", """{"id":"sample.app","version":"1.0.0"}"""));
             host.WaitFor("Files clear on the next Melvivex start.");
             host.Quit();
         }
@@ -149,16 +157,16 @@ public class HostTests
         int account = host.WebView("https://apps-cloud.example/auth.html");
         host.WaitFor($@"^\[web {account}\] could not load");
         int landing = OpenPanel(host);
-        host.Send($$$"""web {{{account}}} {"type":"authReady","payload":{}}""");
+        host.Send(Shell(account, "authReady"));
 
         File.WriteAllText(Path.Combine(site, "auth.html"), "<!doctype html><title>Sign in</title>");
-        host.Send($$$"""web {{{landing}}} {"type":"showAccount","payload":{}}""");
+        host.Send(Shell(landing, "showAccount"));
         host.WaitFor($@"^\[web {account}\] window.melvivexAuthDispatch\?\.\({{""type"":""configure""");
         host.WaitFor($@"^\[web {account}\] window.melvivexAuthDispatch\?\.\({{""type"":""showProfile""");
-        host.Send($$$"""web {{{account}}} {"type":"closeProfile","payload":{}}""");
-        host.Send($$$"""web {{{account}}} {"type":"authChanged","payload":{}}""");
+        host.Send(Shell(account, "closeProfile"));
+        host.Send(Shell(account, "authChanged"));
         string request = host.WaitFor($@"^\[web {account}\] .*""requestCredential"",""payload"":{{""requestId"":""(\w+)""").Groups[1].Value;
-        host.Send($$$$"""web {{{{account}}}} {"type":"credential","payload":{"requestId":"{{{{request}}}}","credential":{"state":"signedIn","token":"token"}}}""");
+        host.Send(Shell(account, "credential", $$$"""{"requestId":"{{{request}}}","credential":{"state":"signedIn","token":"token"}}"""));
 
         // The entitlement server is not reachable here, so the token is tried and access turns stale.
         host.WaitFor(string.Format(Catalog, landing) + @"""entitlementStatus"":{""state"":""Stale""");
