@@ -63,7 +63,7 @@ public class HostTests
     public void InstallsFromASourceThenOpensTheAppAndExchangesMessages()
     {
         using HostProcess host = new();
-        TestPackages.Build(host.Inbox, TestPackages.Manifest("other.app"));
+        TestPackages.Build(host.Inbox, TestPackages.Manifest("other.app") with { UiEntry = "ui/main.html" }, ("ui/main.html", "<html></html>"));
         string source = TestPackages.Source(TestPackages.Manifest());
         int landing = OpenPanel(host);
         string sourceId = AddSource(host, landing, source);
@@ -79,6 +79,8 @@ public class HostTests
         host.WaitFor("Close the current app before opening another one.");
         host.Send(Message(web, session, "host.closeApp", "{}"));
         host.WaitFor($@"^\[sample\] session {session} closed");
+        host.Send(Shell(landing, "openApp", """{"id":"other.app","version":"1.0.0"}"""));
+        host.WebView(@"http://127\.0\.0\.1:\d+/main\.html$");
         host.Send(Shell(landing, "openApp", """{"id":"sample.app","version":"9.0.0"}"""));
         host.WaitFor("That app release is no longer installed.");
         host.Quit();

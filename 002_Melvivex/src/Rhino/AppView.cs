@@ -46,9 +46,9 @@ internal sealed class AppView : Panel, IRhinoAppHost
         _scripts = new(_web);
         _web.MessageReceived += OnMessageReceived;
         _uiServer = new LocalUiServer(Path.GetDirectoryName(_entry.LocalPath)!);
-        // The page is served over loopback HTTP from the entry file's directory. The entry path
-        // itself is used only for that directory, and index.html is always requested.
-        _web.Url = new Uri($"http://127.0.0.1:{_uiServer.Port}/index.html");
+        // The page is served over loopback HTTP from the entry file's directory, and the entry file
+        // itself is requested.
+        _web.Url = new Uri($"http://127.0.0.1:{_uiServer.Port}/{Uri.EscapeDataString(Path.GetFileName(_entry.LocalPath))}");
         Content = _web;
     }
 
