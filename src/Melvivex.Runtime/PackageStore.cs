@@ -1,23 +1,13 @@
 using System;
-
 using System.Collections.Generic;
-
 using System.IO;
-
 using System.Net.Http;
-
 using System.Threading;
-
 using System.Threading.Tasks;
-
 using System.Text.Json;
-
 using System.IO.Compression;
-
 using System.Linq;
-
 using System.Security.Cryptography;
-
 using Melvivex.AppSdk;
 
 namespace Melvivex.Runtime;
@@ -279,18 +269,18 @@ public sealed class PackageStore
         // The list is written to a unique temporary file and then moved over the real one. A
         // reader under the lock therefore sees either the old list or the new one, never a partial
         // write.
-        var backup = Path.Combine(Root, ".scheduled-uninstalls-" + Guid.NewGuid().ToString("N"));
+        var temporary = Path.Combine(Root, ".scheduled-uninstalls-" + Guid.NewGuid().ToString("N"));
         try
         {
-            File.WriteAllText(backup, JsonSerializer.Serialize(
+            File.WriteAllText(temporary, JsonSerializer.Serialize(
                 apps.Distinct().OrderBy(app => app.Id, StringComparer.Ordinal)
                     .ThenBy(app => app.Version, StringComparer.Ordinal), PackageManifest.Json));
-            File.Move(backup, ScheduledUninstallsPath, overwrite: true);
+            File.Move(temporary, ScheduledUninstallsPath, overwrite: true);
         }
         finally
         {
             // The temporary file still exists here only when the write or move failed.
-            if (File.Exists(backup)) File.Delete(backup);
+            if (File.Exists(temporary)) File.Delete(temporary);
         }
     }
 
